@@ -235,7 +235,7 @@ namespace StandIn
                 .SetupGridVoteDisplay(RuleCatalog.karmaCategory, new RuleChoiceMask(), rules);
             voteButtons = NewChild(lobby.transform, "Vote buttons", typeof(RuleCategoryController)).GetComponent<RuleCategoryController>();
             voteButtons.SetupGridVoteDisplayPopout(RuleCatalog.karmaCategory, new RuleChoiceMask(), rules);
-            RemoteGameBrowser.RemoteGameInfo otherLobby = new RemoteGameBrowser.RemoteGameInfo { ruleChoices = new[] { RuleCatalog.karmaCategory.children[0].choices[3] } };
+            RemoteGameBrowser.RemoteGameInfo otherLobby = new RemoteGameBrowser.RemoteGameInfo { ruleChoices = new[] { RuleCatalog.karmaRule.choices[3] } };
             NewChild(NewChild(lobby.transform, "Lobby browser").transform, "Other lobby", typeof(RemoteGameDetailsPanelController))
                 .GetComponent<RemoteGameDetailsPanelController>().SetGameInfoInternal(ref otherLobby);
         }

@@ -45,6 +45,8 @@ namespace RoR2
         /// <summary>The karma rule, in a category of its own: one choice a level, its level boxed in extraData.</summary>
         public static readonly RuleCategoryDef karmaCategory = new RuleCategoryDef();
 
+        internal static RuleDef karmaRule => karmaCategory.children[0];
+
         static RuleCatalog()
         {
             RuleDef karma = new RuleDef("Karma.InitialLevel");
@@ -66,7 +68,7 @@ namespace RoR2
         private readonly Dictionary<RuleDef, RuleChoiceDef> choices = new Dictionary<RuleDef, RuleChoiceDef>();
 
         /// <summary>The level of the karma choice.</summary>
-        public int startingKarma => (int)GetRuleChoice(RuleCatalog.FindRuleDef("Karma.InitialLevel")).extraData;
+        public int startingKarma => (int)GetRuleChoice(RuleCatalog.karmaRule).extraData;
 
         /// <summary>The choice set for the rule, else its first choice.</summary>
         public RuleChoiceDef GetRuleChoice(RuleDef ruleDef)
