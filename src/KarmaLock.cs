@@ -87,7 +87,7 @@ namespace KarmaLocking
         /// The run lock also needs a live Run, so a run level that outlasts its run object counts
         /// as unlocked.
         /// </summary>
-        internal static bool IsRunLocked => RunLevel >= 0 && (bool)Run.instance;
+        internal static bool IsRunLocked => RunLevel >= 0 && Run.instance;
 
         internal static int LevelOf(RuleChoiceDef choiceDef)
         {
