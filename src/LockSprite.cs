@@ -4,9 +4,7 @@ using UnityEngine;
 namespace KarmaLocking
 {
     /// <summary>
-    /// Embedded PNG loaded at runtime:
-    /// bytes -> Texture2D -> Sprite.Create(rect 0,0 full size, pivot 0.5,0.5, 100 ppu),
-    /// DontDestroyOnLoad on both, Texture2D built with TextureFormat.RGBA32, wrapMode Clamp.
+    /// The padlock sprite, made at load time from the PNG embedded in this assembly.
     /// </summary>
     internal static class LockSprite
     {
